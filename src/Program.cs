@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Xml;
 
 namespace UpdateMeta
@@ -69,6 +70,8 @@ namespace UpdateMeta
             generateMeta();
         }
 
+        // Watcher events can arrive on several threads at once, so rebuilds take turns.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void generateMeta()
         {
             // Everything is rebuilt from scratch on each event. The list is reset here and the

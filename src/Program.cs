@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Xml;
@@ -111,10 +112,10 @@ namespace UpdateMeta
             resourceAuthor = "";
             resourceVersion = "";
             resourceType = "";
-            // Only children of the first top-level node are read, and unknown names fall through
-            // to the default case.
+            // Only element children of the first top-level node are read, so comments are skipped,
+            // and unknown names fall through to the default case.
             XmlNodeList xmlNodeList = doc.ChildNodes[0].ChildNodes;
-            foreach (XmlElement childNode in xmlNodeList)
+            foreach (XmlElement childNode in xmlNodeList.OfType<XmlElement>())
             {
                 switch (childNode.Name)
                 {
@@ -160,7 +161,7 @@ namespace UpdateMeta
 
         public void parseExports(XmlElement node)
         {
-            foreach (XmlElement element in node.ChildNodes)
+            foreach (XmlElement element in node.ChildNodes.OfType<XmlElement>())
             {
                 XmlElement exportElement = meta.CreateElement("export");
                 // The export's function name comes from the element text. Type and http are copied
@@ -180,7 +181,7 @@ namespace UpdateMeta
 
         public void parseFolders(XmlElement node)
         {
-            foreach (XmlElement element in node.ChildNodes)
+            foreach (XmlElement element in node.ChildNodes.OfType<XmlElement>())
             {
                 string type = element.GetAttribute("type");
                 string entry = element.GetAttribute("path");
@@ -201,7 +202,7 @@ namespace UpdateMeta
                         bool pass = false;
                         // Only child elements named "exception" count, and the first matching
                         // prefix drops the file.
-                        foreach (XmlElement exceptionElement in element)
+                        foreach (XmlElement exceptionElement in element.OfType<XmlElement>())
                         {
                             if ((exceptionElement.Name == "exception") && fixedSrc.StartsWith(exceptionElement.GetAttribute("path")))
                             {

@@ -84,7 +84,17 @@ namespace UpdateMeta
             //Create the root
             root = meta.CreateElement("meta");
             //Optain / parse config.xml
-            parseConfig();
+            try
+            {
+                parseConfig();
+            }
+            catch (Exception e) when (e is IOException || e is XmlException)
+            {
+                // config.xml can be missing, locked or half written while it is saved. meta.xml
+                // stays as it was until the next event, and the watcher goes on.
+                Console.WriteLine("Could not read config.xml: {0}", e.Message);
+                return;
+            }
             //Create the info node
             root.AppendChild(createInfoNode());
 

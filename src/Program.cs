@@ -124,8 +124,7 @@ namespace UpdateMeta
             resourceType = "";
             // Only element children of the first top-level node are read, so comments are skipped,
             // and unknown names fall through to the default case.
-            XmlNodeList xmlNodeList = doc.ChildNodes[0].ChildNodes;
-            foreach (XmlElement childNode in xmlNodeList.OfType<XmlElement>())
+            foreach (XmlElement childNode in doc.ChildNodes[0].ChildNodes.OfType<XmlElement>())
             {
                 switch (childNode.Name)
                 {
